@@ -61,6 +61,9 @@ namespace VoxyEngine
 
         public void Draw(VoxelRender voxelRender)
         {
+            // The frame showing now may not have been the one moved by SetPosition.
+            frames[currentFrame].SetPosition(position);
+            frames[currentFrame].Draw(voxelRender);
         }
     }
 
