@@ -178,7 +178,7 @@ namespace VoxyEngine
                 // The scale squashes height to 1% in model space before the transform, which
                 // flattens the figure into a drop shadow.
                 this.basicEffect.World = Matrix.CreateScale(1.0f, 0.01f, 1.0f) * transform;
-                basicEffect.Alpha = 1.0f;
+                basicEffect.Alpha = alpha;
                 basicEffect.CurrentTechnique.Passes[0].Apply();
                 device.DrawUserPrimitives(PrimitiveType.TriangleList, vs._shadowVertices.ToArray(), 0, vs._shadowVertices.Count / 3);
                 basicEffect.Alpha = 1.0f;
