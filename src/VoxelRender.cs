@@ -131,7 +131,8 @@ namespace VoxyEngine
         {
             if (vs._vertices.Count > 0)
             {
-                this.basicEffect.World = Matrix.CreateRotationY(MathHelper.ToRadians(rotation)) * Matrix.CreateRotationX(MathHelper.ToRadians(rotation)) * transform;
+                // The model is placed first, so the scene's rotation turns it with the floor.
+                this.basicEffect.World = transform * GetWorldMatrix();
                 basicEffect.CurrentTechnique.Passes[0].Apply();
                 device.DrawUserPrimitives(PrimitiveType.TriangleList, vs._vertices.ToArray(), 0, vs._vertices.Count/3);
             }
@@ -177,7 +178,7 @@ namespace VoxyEngine
             {
                 // The scale squashes height to 1% in model space before the transform, which
                 // flattens the figure into a drop shadow.
-                this.basicEffect.World = Matrix.CreateScale(1.0f, 0.01f, 1.0f) * transform;
+                this.basicEffect.World = Matrix.CreateScale(1.0f, 0.01f, 1.0f) * transform * GetWorldMatrix();
                 basicEffect.Alpha = alpha;
                 basicEffect.CurrentTechnique.Passes[0].Apply();
                 device.DrawUserPrimitives(PrimitiveType.TriangleList, vs._shadowVertices.ToArray(), 0, vs._shadowVertices.Count / 3);
