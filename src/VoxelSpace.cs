@@ -148,7 +148,23 @@ namespace VoxyEngine
             rotation = new Vector3(yaw, pitch, roll);
         }
 
+        /// <summary>
+        /// Turns the voxels themselves about the model's centre, snaps them to the nearest cell
+        /// (halves upwards) and moves the model so its smallest position on each axis is 0.
+        /// </summary>
         public void RealRotate(float yaw, float pitch, float roll) {
+            Matrix turn = Matrix.CreateFromYawPitchRoll(yaw, pitch, roll);
+            Vector3 min = new Vector3(float.MaxValue);
+            foreach (Voxel voxel in voxels) {
+                voxel.position = Vector3.Floor(Vector3.Transform(voxel.position - meshSize * 0.5f, turn) + new Vector3(0.5f));
+                min = Vector3.Min(min, voxel.position);
+            }
+            foreach (Voxel voxel in voxels) {
+                voxel.position -= min;
+            }
+            CalculateSize();
+            FillSpace();
+            BuildMesh();
         }
 
         /// <summary>
