@@ -532,16 +532,17 @@ namespace VoxyEngine
 
         /// <summary>
         /// Turns the whole model into debris. World height moves into each voxel and position.Y is
-        /// reset to zero so the height is not counted twice when drawn.
+        /// set to the half height that Draw takes off, so the height is not counted twice when
+        /// drawn and blocks stop at world height 1.
         /// </summary>
         public void SimpleBum()
         {
             isFree = true;
             foreach (Voxel voxel in voxels) {
-                voxel.position.Y += position.Y;
+                voxel.position.Y += position.Y - meshSize.Y * 0.5f;
                 voxel.speed = new Vector3(0, 0.1f * rnd.Next(0, 10), 0);
             } 
-            position.Y = 0;
+            position.Y = meshSize.Y * 0.5f;
         }
 
         public void SimpleBum(Vector3 deltaSpeed)
@@ -549,10 +550,10 @@ namespace VoxyEngine
             isFree = true;
             foreach (Voxel voxel in voxels)
             {
-                voxel.position.Y += position.Y;
+                voxel.position.Y += position.Y - meshSize.Y * 0.5f;
                 voxel.speed = new Vector3(deltaSpeed.X + rnd.Next(-25, 25) * 0.01f, 0.1f * rnd.Next(0, 10) + deltaSpeed.Y, deltaSpeed.Z + rnd.Next(-25, 25) * 0.01f);
             }
-            position.Y = 0;
+            position.Y = meshSize.Y * 0.5f;
         }
 
         /// <summary>
