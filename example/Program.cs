@@ -1,0 +1,4 @@
+using VoxyEngine.Example;
+
+using var game = new ExampleGame();
+game.Run();
