@@ -23,7 +23,7 @@ namespace VoxyEngine.Tests
             return cube;
         }
 
-        private VoxelRender Render(Action<VoxelRender> setUp)
+        private VoxelRender MakeRender(Action<VoxelRender> setUp)
         {
             VoxelRender render = null;
             graphics.Run(device =>
@@ -59,7 +59,7 @@ namespace VoxyEngine.Tests
         {
             VoxelSpace model = Cube(Color.Red, new Vector3(64, 2, 71));
             Vector3 top = new Vector3(64, 4, 71);
-            VoxelRender render = Render(r =>
+            VoxelRender render = MakeRender(r =>
             {
                 r.rotation = 3;
                 r.CreateFloor(Color.Green);
@@ -91,7 +91,7 @@ namespace VoxyEngine.Tests
             VoxelSpace bar = new VoxelSpace(9, 1, 1);
             bar.Fill(Color.Red);
             bar.SetPosition(new Vector3(64, 0.5f, 71));
-            VoxelRender render = Render(r => r.CreateFloor(Color.Green, new Rectangle(0, 0, 128, 128)));
+            VoxelRender render = MakeRender(r => r.CreateFloor(Color.Green, new Rectangle(0, 0, 128, 128)));
             Action<GraphicsDevice, RenderTarget2D> scene = (device, target) =>
             {
                 render.DrawFloor();
@@ -118,7 +118,7 @@ namespace VoxyEngine.Tests
                 new VertexPositionNormalColor(new Vector3(64, 1, 60), Vector3.Up, Color.Yellow),
                 new VertexPositionNormalColor(new Vector3(74, 1, 80), Vector3.Up, Color.Yellow),
             };
-            VoxelRender render = Render(r => { });
+            VoxelRender render = MakeRender(r => { });
             Color[] pixels = graphics.Render((device, target) =>
             {
                 render.basicEffect.World = render.GetWorldMatrix();
@@ -134,7 +134,7 @@ namespace VoxyEngine.Tests
             // The model floats, so the floor under it shows its shadow.
             VoxelSpace model = Cube(Color.Red, new Vector3(64, 20, 71));
             SpriteBatch spriteBatch = null;
-            VoxelRender render = Render(r =>
+            VoxelRender render = MakeRender(r =>
             {
                 r.rotation = 3;
                 r.CreateFloor(Color.Green);
@@ -161,7 +161,7 @@ namespace VoxyEngine.Tests
         {
             VoxelSpace model = Cube(Color.Red, Vector3.Zero);
             SpriteBatch spriteBatch = null;
-            VoxelRender render = Render(r =>
+            VoxelRender render = MakeRender(r =>
             {
                 r.CreateFloor(Color.Green);
                 spriteBatch = new SpriteBatch(r.basicEffect.GraphicsDevice);
@@ -195,7 +195,7 @@ namespace VoxyEngine.Tests
             animation.AddFrame(Cube(Color.Blue, Vector3.Zero));
             animation.SetPosition(new Vector3(64, 2, 71));
             animation.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(0.2)));
-            VoxelRender render = Render(r => r.CreateFloor(Color.Green));
+            VoxelRender render = MakeRender(r => r.CreateFloor(Color.Green));
             Color[] pixels = graphics.Render((device, target) =>
             {
                 render.DrawFloor();
