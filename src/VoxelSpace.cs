@@ -43,7 +43,11 @@ namespace VoxyEngine
 
         public Random rnd = new Random();
 
-        public VoxelSpace(string filePath) {
+        /// <summary>
+        /// Starts from the 1x1x1 grid that FillSpace makes for no blocks, which stays when the
+        /// file is missing.
+        /// </summary>
+        public VoxelSpace(string filePath) : this(1, 1, 1) {
             Load(filePath);
         }
 
