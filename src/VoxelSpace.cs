@@ -602,7 +602,7 @@ namespace VoxyEngine
             {
                 // Reads through TitleContainer from the Content folder, not from a plain file path
                 // like LoadInEditor.
-                BinaryReader end = new BinaryReader(TitleContainer.OpenStream("Content/" + filePath));
+                using BinaryReader end = new BinaryReader(TitleContainer.OpenStream("Content/" + filePath));
                 meshSize = Vector3.Zero;
                 int count = end.ReadInt32();
                 for (int i = 0; i < count; i++) {
@@ -664,7 +664,7 @@ namespace VoxyEngine
         {
             try
             {
-                BinaryReader end = new BinaryReader(File.OpenRead(filePath));
+                using BinaryReader end = new BinaryReader(File.OpenRead(filePath));
                 int count = end.ReadInt32();
                 for (int i = 0; i < count; i++)
                 {
