@@ -602,12 +602,12 @@ namespace VoxyEngine
             {
                 // Reads through TitleContainer from the Content folder, not from a plain file path
                 // like LoadInEditor.
-                using BinaryReader end = new BinaryReader(TitleContainer.OpenStream("Content/" + filePath));
+                using BinaryReader reader = new BinaryReader(TitleContainer.OpenStream("Content/" + filePath));
                 meshSize = Vector3.Zero;
-                int count = end.ReadInt32();
+                int count = reader.ReadInt32();
                 for (int i = 0; i < count; i++) {
-                    AddVoxelVirtual(new Voxel(new Vector3(end.ReadInt32(), end.ReadInt32(), end.ReadInt32()), new Color(end.ReadByte(), end.ReadByte(), end.ReadByte(), end.ReadByte())));
-                    voxels[voxels.Count - 1].visible = end.ReadBoolean();
+                    AddVoxelVirtual(new Voxel(new Vector3(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32()), new Color(reader.ReadByte(), reader.ReadByte(), reader.ReadByte(), reader.ReadByte())));
+                    voxels[voxels.Count - 1].visible = reader.ReadBoolean();
 
                     Vector3 pos = voxels[voxels.Count - 1].position;
                     if (meshSize.X < pos.X)
@@ -625,7 +625,7 @@ namespace VoxyEngine
                     
                 }
     
-                end.Close();
+                reader.Close();
                 FillSpace();
                 BuildMesh();
             }
@@ -664,15 +664,15 @@ namespace VoxyEngine
         {
             try
             {
-                using BinaryReader end = new BinaryReader(File.OpenRead(filePath));
-                int count = end.ReadInt32();
+                using BinaryReader reader = new BinaryReader(File.OpenRead(filePath));
+                int count = reader.ReadInt32();
                 for (int i = 0; i < count; i++)
                 {
-                    AddVoxel(new Voxel(new Vector3(end.ReadInt32(), end.ReadInt32(), end.ReadInt32()), new Color(end.ReadByte(), end.ReadByte(), end.ReadByte(), end.ReadByte())));
-                    voxels[voxels.Count - 1].visible = end.ReadBoolean();
+                    AddVoxel(new Voxel(new Vector3(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32()), new Color(reader.ReadByte(), reader.ReadByte(), reader.ReadByte(), reader.ReadByte())));
+                    voxels[voxels.Count - 1].visible = reader.ReadBoolean();
                 }
                 CalculateSize();
-                end.Close();
+                reader.Close();
             }
             catch (FileNotFoundException)
             {
