@@ -91,7 +91,7 @@ namespace VoxyEngine
                 {
                     for (int zz = 0; zz < spaceSize.Z; zz++)
                     {
-                        if (Vector3.Distance(new Vector3(spaceSize.X, spaceSize.Y, spaceSize.Z) * 0.5f, new Vector3(xx, yy, zz)) < spaceSize.X / 2)
+                        if (Vector3.Distance(spaceSize * 0.5f, new Vector3(xx, yy, zz)) < spaceSize.X / 2)
                         {
                             AddVoxel(new Voxel(new Vector3(xx, yy, zz), color));
                         }
