@@ -625,7 +625,6 @@ namespace VoxyEngine
                     
                 }
     
-                reader.Close();
                 FillSpace();
                 BuildMesh();
             }
@@ -672,7 +671,6 @@ namespace VoxyEngine
                     voxels[voxels.Count - 1].visible = reader.ReadBoolean();
                 }
                 CalculateSize();
-                reader.Close();
             }
             catch (FileNotFoundException)
             {
